@@ -1,0 +1,85 @@
+using Converter.Common;
+using Converter.Common.Definitions.Actions;
+using Converter.Configuration;
+using Microsoft.SqlServer.Management.Common;
+using Microsoft.SqlServer.Management.Smo;
+using System;
+using System.Data;
+using System.Data.SqlClient;
+
+namespace Converter.Import
+{
+
+    public class ImportXml : ImportBase
+    {
+        public ImportXml(Common.Definitions.ActionItem currentAction)
+            : base()
+        {
+            Action = currentAction;
+            SqlConnectionString = Config.Instance.TempDbConnectionStringBuilder;
+            DataSourceName = currentAction.DataSource;
+        }
+
+        public void Import()
+        {
+            string blockName;
+            DataTable data;
+            using (SqlConnection = new SqlConnection(SqlConnectionString.ConnectionString))
+            {
+                SqlConnection.Open();
+                SqlServer = new Server(new ServerConnection(SqlConnection));
+                SqlDatabase = SqlServer.Databases[SqlConnectionString.InitialCatalog];
+
+                blockName = Action.TableName;
+                data = (DataTable)Action.Data;
+                // The table has to exist before the rows are bulk-copied into it.
+                CreateSqlTable(data, blockName);
+                BulkLoadData(SqlConnectionString, blockName, data);
+            }
+        }
+
+        protected void BulkLoadData(SqlConnectionStringBuilder sqlConnectionString, string tableName, DataTable data)
+        {
+            // TableLock holds a table-level lock for the whole copy, and the copy opens its own
+            // connection from the same connection string.
+            using (SqlBulkCopy bulkCopy = new SqlBulkCopy(sqlConnectionString.ConnectionString, SqlBulkCopyOptions.TableLock))
+            {
+                // Closing brackets are doubled so a table name containing "]" stays one quoted
+                // identifier; a null name becomes the empty name "[]".
+                bulkCopy.DestinationTableName = @"dbo.[" + (tableName ?? string.Empty).Replace("]", "]]") + "]";
+                bulkCopy.BatchSize = 100000;
+                bulkCopy.BulkCopyTimeout = 120;
+                bulkCopy.WriteToServer(data);
+            }
+        }
+
+        protected void CreateSqlTable(DataTable data, string tableName)
+        {
+            try
+            {
+                Table SqlTable = new Table(SqlDatabase, tableName);
+                // The old table is dropped before the new one is created, so a rerun of the same
+                // step replaces the table instead of failing on a name clash.
+                ImportBase.DropTableIfExist(SqlConnectionString, tableName);
+                Column id;
+                foreach (DataColumn dataColumn in data.Columns)
+                {
+                    id = new Column(SqlTable, dataColumn.ColumnName);
+                    id.DataType = new DataType(TypeConvertor.ToSqlDataType(dataColumn.DataType));
+                    // Every column gets precision 10 and scale 3, so a decimal source value with
+                    // more than seven integer digits or more than three decimals will not fit
+                    // unchanged.
+                    id.DataType.NumericPrecision = 10;
+                    id.DataType.NumericScale = 3;
+                    SqlTable.Columns.Add(id);
+                }
+                SqlTable.Create();
+                SqlTableColumnCount = SqlTable.Columns.Count;
+            }
+            catch (Exception)
+            {
+                throw;
+            }
+        }
+    }
+}
