@@ -24,7 +24,11 @@ namespace Converter.Common
         Awaiting,
         Proceeding,
         Done,
-        Error
+        Error,
+        ReadyForWork = Awaiting,
+        Working = Proceeding,
+        WorkedWithoutError = Done,
+        WorkedWithError = Error
     }
 
     public enum ActionTypes

@@ -149,6 +149,32 @@ namespace Converter.Common
         }
 
         /// <summary>
+        /// Создать таблицу в БД: столбцы в порядке описания, типы по dataTypes, ссылки как GUID
+        /// </summary>
+        /// <param name="database">БД, в которой создаётся таблица</param>
+        /// <param name="tableName">Имя таблицы в XML</param>
+        /// <param name="columns">Столбцы и их типы</param>
+        public void CreateTable(Database database, string tableName, Dictionary<string, string> columns)
+        {
+            // The file's schema is read first, so columns typed as another table are known.
+            GetXmlSchema();
+            sqlDatabase = database;
+            var table = new Table(sqlDatabase, tableName.Replace(".", "|"));
+            foreach (var column in TableWithConvertedFields(columns))
+            {
+                var sqlColumn = new Column(table, column.Key);
+                if (dataTypes.ContainsKey(column.Value))
+                    sqlColumn.DataType = dataTypes[column.Value];
+                else if (column.Value == "GUID")
+                    sqlColumn.DataType = DataType.UniqueIdentifier;
+                else
+                    sqlColumn.DataType = DataType.NVarCharMax;
+                table.Columns.Add(sqlColumn);
+            }
+            table.Create();
+        }
+
+        /// <summary>
         /// Заполнить массив данных XML = типы данных MS SQL
         /// </summary>
         private void FillDataTypes()

@@ -124,7 +124,7 @@ namespace Converter.Configuration
                 {
                     // Only file sources with no data yet are collected, one key per distinct path,
                     // so each file is read once however many actions refer to it.
-                    if (actionItem.Type == ActionTypes.Create && actionItem.DataSource == DataSources.File && actionItem.Data == null &&
+                    if (actionItem.Type == ActionTypes.Import && actionItem.DataSource == DataSources.Xml1S && actionItem.Data == null &&
                         !xmlDictionary.ContainsKey(actionItem.ConnectionString))
                     {
                         xmlDictionary.Add(actionItem.ConnectionString, null);
@@ -144,9 +144,9 @@ namespace Converter.Configuration
             {
                 foreach (var actionItem in planItem.ActionItems)
                 {
-                    if (actionItem.Type == ActionTypes.Create)
+                    if (actionItem.Type == ActionTypes.Import)
                     {
-                        if (actionItem.DataSource == DataSources.File)
+                        if (actionItem.DataSource == DataSources.Xml1S)
                         {
                             if (actionItem.Data == null)
                             {

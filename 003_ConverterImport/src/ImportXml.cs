@@ -31,11 +31,19 @@ namespace Converter.Import
                 SqlDatabase = SqlServer.Databases[SqlConnectionString.InitialCatalog];
 
                 blockName = Action.TableName;
-                data = (DataTable)Action.Data;
+                data = GetData();
                 // The table has to exist before the rows are bulk-copied into it.
                 CreateSqlTable(data, blockName);
                 BulkLoadData(SqlConnectionString, blockName, data);
             }
+        }
+
+        /// <summary>
+        /// The rows to import: the DataTable that the wizard or the configuration put in Action.Data.
+        /// </summary>
+        protected virtual DataTable GetData()
+        {
+            return (DataTable)Action.Data;
         }
 
         protected void BulkLoadData(SqlConnectionStringBuilder sqlConnectionString, string tableName, DataTable data)

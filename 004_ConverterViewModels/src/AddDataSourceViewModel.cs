@@ -183,18 +183,18 @@ namespace Converter.ViewModels {
         public AddDataSourceViewModel() {
             config = Config.Instance;
             Sources = new Dictionary<DataSources, string>() {
-                {DataSources.OneCXml, "1С (выгрузка в XML)"},
+                {DataSources.Xml1S, "1С (выгрузка в XML)"},
                 {DataSources.Excel, "Microsoft Excel"},
                 {DataSources.Access, "Microsoft Access"},
-                {DataSources.DBase, "Файлы dBase"},
-                {DataSources.TextFile, "Текстовый файл с разделителем"},
+                {DataSources.Dbase, "Файлы dBase"},
+                {DataSources.DelimitedText, "Текстовый файл с разделителем"},
                 {DataSources.SqlServer, "SQL Server"},
                 {DataSources.Xml, "XML"},
             };
             Step = 1;
-            // This must match the OneCXml entry in Sources, with the same key and text, so a
+            // This must match the Xml1S entry in Sources, with the same key and text, so a
             // selector bound to Sources shows it as chosen.
-            SelectedSource = new KeyValuePair<DataSources, string>(DataSources.OneCXml, "1С (выгрузка в XML)");
+            SelectedSource = new KeyValuePair<DataSources, string>(DataSources.Xml1S, "1С (выгрузка в XML)");
             FirstRowContainsHeaders = true;
             IsWindowsCredentials = true;
             TableNames = new ObservableCollection<TableName>();
@@ -312,7 +312,7 @@ namespace Converter.ViewModels {
                     }
                     // A dBase table is a file, and its name is limited here to at most 8
                     // characters.
-                    if (SelectedSourceKey == DataSources.DBase && item.Name.Length > 8) {
+                    if (SelectedSourceKey == DataSources.Dbase && item.Name.Length > 8) {
                         ErrorHandler.Handle(
                             $"Длина имени файла должна быть не более 8 символов{Environment.NewLine}Таблица \"{item.Name}\"");
                         return;
@@ -328,7 +328,7 @@ namespace Converter.ViewModels {
                         TableName = item.Name,
                         DataSource = SelectedSourceKey,
                         Name = $"Импорт ({item.Name})",
-                        Type = ActionTypes.ImportTable
+                        Type = ActionTypes.Import
                     };
 
                     switch (SelectedSourceKey) {
@@ -338,7 +338,7 @@ namespace Converter.ViewModels {
                             actionItem.Data = xmlData.Tables[actionItem.TableName];
                             actionItem.ConnectionString = SelectedPath;
                             break;
-                        case DataSources.OneCXml:
+                        case DataSources.Xml1S:
                             actionItem.Data = tables[actionItem.TableName];
                             actionItem.ConnectionString = SelectedPath;
                             break;
@@ -389,11 +389,11 @@ namespace Converter.ViewModels {
                         oleConnectionStringBuilder.Add("Password", Password);
                     }
                     break;
-                case DataSources.DBase:
+                case DataSources.Dbase:
                     oleConnectionStringBuilder.DataSource = SelectedPath;
                     oleConnectionStringBuilder.Add("Extended Properties", "dBase IV");
                     break;
-                case DataSources.TextFile:
+                case DataSources.DelimitedText:
                     oleConnectionStringBuilder.DataSource = SelectedPath;
                     string properties = "Text";
                     if (!FirstRowContainsHeaders) {
@@ -440,7 +440,7 @@ namespace Converter.ViewModels {
                         });
                     }
                     break;
-                case DataSources.OneCXml:
+                case DataSources.Xml1S:
                     Converter.Common.XmlProceed xmlProceed = new XmlProceed(SelectedPath);
                     // Kept so step 2 can look up each chosen table's data by name; the keys are
                     // the table names.

@@ -567,7 +567,7 @@ namespace Converter.ViewModels
                     {
                         Checked = true,
                         Name = safeNames[Array.IndexOf(pathNames, fileName)],
-                        Type = ActionTypes.ExecutingScript,
+                        Type = ActionTypes.Query,
                         Query = fileName
                     };
 
@@ -765,13 +765,13 @@ namespace Converter.ViewModels
 
                                 switch (actionItem.Type)
                                 {
-                                    case ActionTypes.ImportTable:
+                                    case ActionTypes.Import:
                                         // A false result from Import or ExecuteScript ends the
                                         // whole run. Their own catch blocks have already reported
                                         // the error.
                                         if (!Import(actionItem, planItem.Name)) return;
                                         break;
-                                    case ActionTypes.ExecutingScript:
+                                    case ActionTypes.Query:
                                         // Script blocks are rebuilt from the file on every run and
                                         // stored on the action for ExecuteScript.
                                         queryBlocks = Utils.SeparateScriptToBlocks(actionItem.Query);
@@ -820,7 +820,7 @@ namespace Converter.ViewModels
                     currentAction.TableName, currentAction.DataSource, planName));
 
                 // Any data source other than XML and 1C XML is treated as an OLE source.
-                if (currentAction.DataSource == DataSources.XmlFile)
+                if (currentAction.DataSource == DataSources.Xml)
                 {
                     var import = new ImportXml(currentAction);
                     import.Import();
