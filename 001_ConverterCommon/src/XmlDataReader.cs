@@ -424,7 +424,7 @@ namespace Converter.Common
                             var attr = recordChildElement.Attribute(XName.Get(Constants.Type, @"http://www.w3.org/2001/XMLSchema-instance"));
                             if (attr != null)
                             {
-                                var fieldName = GetFieldName(attr.Value, childName, Constants.ExtDimensionsDr);
+                                var fieldName = GetFieldName(attr.Value, childName, Constants.ХарактеристикаДвиженияДт);
 
                                 // КОСГУ references from these elements go to the EKR columns
                                 // instead of SGU.

@@ -99,6 +99,8 @@ namespace Converter.Tests
                 Assert.Equal("0", reader.GetValue(names.IndexOf("КВД")));
                 Assert.Equal(new DateTime(2021, 2, 28), reader.GetValue(names.IndexOf("Period")));
                 Assert.Null(reader.GetValue(names.IndexOf("DEP_DR")));
+                Assert.Equal(new Guid("6f1c2d3e-0000-4000-8000-000000000402"), reader.GetValue(names.IndexOf("EKR_DR")));
+                Assert.Null(reader.GetValue(names.IndexOf("EKR_CR")));
                 Assert.False(reader.Read());
             }
         }
