@@ -11,7 +11,10 @@ namespace SqlServerStandIn
     public class TdsWriter
     {
         private static readonly DateTime SqlEpoch = new DateTime(1900, 1, 1);
-        private static readonly byte[] Collation = { 0x09, 0x04, 0xD0, 0x00, 0x34 };
+        /// <summary>
+        /// SQL_Latin1_General_CP1_CI_AS: every text column and the login's default.
+        /// </summary>
+        public static readonly byte[] Collation = { 0x09, 0x04, 0xD0, 0x00, 0x34 };
         private MemoryStream buffer = new MemoryStream();
 
         public byte[] ToArray()

@@ -4,7 +4,6 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Numerics;
 using System.Net.Sockets;
 using System.Text;
 using System.Text.RegularExpressions;
@@ -17,7 +16,6 @@ namespace SqlServerStandIn
         private const byte DoneToken = 0xFD, DoneProcToken = 0xFE, DoneInProcToken = 0xFF;
         private const ushort DoneMore = 0x01, DoneError = 0x02, DoneCount = 0x10, DoneAttention = 0x20;
         private const byte SelectCommand = 0xC1;
-        private static readonly byte[] Collation = { 0x09, 0x04, 0xD0, 0x00, 0x34 };
 
         private static readonly Regex BulkMetadata = new Regex(
             @"^\s*select\s+@@trancount\s*;\s*SET\s+FMTONLY\s+ON\s+select\s+\*\s+from\s+(.+?)\s+SET\s+FMTONLY\s+OFF(.*)$",
@@ -128,10 +126,10 @@ namespace SqlServerStandIn
 
             writer.EnvChange(1, this.engine.Database, "master");
             writer.Byte(0xE3);
-            writer.UShort((ushort)(3 + Collation.Length));
+            writer.UShort((ushort)(3 + TdsWriter.Collation.Length));
             writer.Byte(7);
-            writer.Byte((byte)Collation.Length);
-            writer.Bytes(Collation);
+            writer.Byte((byte)TdsWriter.Collation.Length);
+            writer.Bytes(TdsWriter.Collation);
             writer.Byte(0);
             int size = requestedPacketSize >= 512 ? requestedPacketSize : 4096;
             writer.EnvChange(4, size.ToString(), "4096");
