@@ -1,5 +1,4 @@
 using System.Windows;
-using System.Windows.Input;
 using Converter.ViewModels;
 using GalaSoft.MvvmLight.Messaging;
 
@@ -28,7 +27,10 @@ namespace Converter
             this.Closed += (sender, e) => Messenger.Default.Unregister(this);
         }
 
-        private void JournalMouseDoubleClick(object sender, MouseButtonEventArgs e)
+        /// <summary>
+        /// The button and a double click open the selected row's table; with no row selected nothing happens.
+        /// </summary>
+        private void OpenSubJournal(object sender, RoutedEventArgs e)
         {
             if (this.viewModel.SelectedJournalRow != null)
             {
