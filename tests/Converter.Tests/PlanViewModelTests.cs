@@ -1,3 +1,4 @@
+using System.Data;
 using System.Data.SqlClient;
 using System.Linq;
 using System.Threading;
@@ -27,9 +28,13 @@ namespace Converter.Tests
 
         private static ActionItem XmlImport(string tableName)
         {
-            var dataSet = new System.Data.DataSet();
+            var dataSet = new DataSet();
             dataSet.ReadXml(TestData.Path("plain.xml"));
-            return new ActionItem { Checked = true, Type = ActionTypes.Import, DataSource = DataSources.Xml, TableName = tableName, ConnectionString = TestData.Path("plain.xml"), Data = dataSet.Tables[tableName] };
+            return new ActionItem
+            {
+                Checked = true, Type = ActionTypes.Import, DataSource = DataSources.Xml, TableName = tableName,
+                ConnectionString = TestData.Path("plain.xml"), Data = dataSet.Tables[tableName]
+            };
         }
 
         private long Count(string table)
@@ -47,9 +52,17 @@ namespace Converter.Tests
             const string catalog = "CatalogObject.Контрагенты";
             var tables = new XmlProceed(TestData.Path("export1s.xml")).TablesInXml;
             var planItem = new PlanItem { Name = "Пункт 1", Checked = true };
-            planItem.ActionItems.Add(new ActionItem { Checked = true, Type = ActionTypes.Import, DataSource = DataSources.Xml1S, TableName = catalog, ConnectionString = TestData.Path("export1s.xml"), Data = tables[catalog] });
+            planItem.ActionItems.Add(new ActionItem
+            {
+                Checked = true, Type = ActionTypes.Import, DataSource = DataSources.Xml1S, TableName = catalog,
+                ConnectionString = TestData.Path("export1s.xml"), Data = tables[catalog]
+            });
             planItem.ActionItems.Add(XmlImport("Item"));
-            planItem.ActionItems.Add(new ActionItem { Checked = true, Type = ActionTypes.Import, DataSource = DataSources.Xml1S, TableName = "CatalogObject.Номенклатура", ConnectionString = TestData.Path("missing.xml"), Data = tables["CatalogObject.Номенклатура"] });
+            planItem.ActionItems.Add(new ActionItem
+            {
+                Checked = true, Type = ActionTypes.Import, DataSource = DataSources.Xml1S, TableName = "CatalogObject.Номенклатура",
+                ConnectionString = TestData.Path("missing.xml"), Data = tables["CatalogObject.Номенклатура"]
+            });
             planItem.ActionItems.Add(XmlImport("Unit"));
             var notChecked = new PlanItem { Name = "Пункт 2", Checked = false };
             notChecked.ActionItems.Add(XmlImport("Unit"));
