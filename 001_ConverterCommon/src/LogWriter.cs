@@ -30,8 +30,10 @@ namespace Converter.Common
                 {
                     sw = File.AppendText(path);
                 }
-                sw.WriteLine(DateTime.Now + " - " + message);
-                sw.Dispose();
+                using (sw)
+                {
+                    sw.WriteLine(DateTime.Now + " - " + message);
+                }
         }
 
         /// <summary>

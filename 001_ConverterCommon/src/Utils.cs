@@ -16,8 +16,8 @@ namespace Converter.Common
     {
         /// <summary>
         /// Reads the script in the system ANSI code page and splits it on every case-insensitive
-        /// "GO" followed by CRLF. A final GO with no line break stays inside the last block, and a
-        /// file ending in "GO\r\n" yields an empty last element.
+        /// "GO" that starts a line and is followed by CRLF. A final GO with no line break stays inside
+        /// the last block, and a file ending in "GO\r\n" yields an empty last element.
         /// </summary>
         public static List<string> SeparateScriptToBlocks(string queryPath)
         {
@@ -27,7 +27,7 @@ namespace Converter.Common
                 queryText = streamReader.ReadToEnd();
             }
 
-            return new List<string>(Regex.Split(queryText, "GO\r\n", RegexOptions.IgnoreCase));
+            return new List<string>(Regex.Split(queryText, "^GO\r\n", RegexOptions.IgnoreCase | RegexOptions.Multiline));
         }
 
         /// <summary>
@@ -104,8 +104,8 @@ namespace Converter.Common
                 return false;
             }
             // Besides word characters (letters of any script, digits, underscore), this class also
-            // admits apostrophe, dot, '#' and '$'.
-            re = new Regex(@"^[\w_'.#$$]*$"); //Только буквы, цифры, '_', '#', '$'
+            // admits dot (1C names such as CatalogObject.Номенклатура), '#' and '$'.
+            re = new Regex(@"^[\w_.#$$]*$"); //Только буквы, цифры, '_', '#', '$'
             if (!re.IsMatch(name))
             {
                 ErrorHandler.Handle("Имя таблицы содержит недопустимые символы (разрешены только буквы, цифры, символы '_', '#' и '$' )"

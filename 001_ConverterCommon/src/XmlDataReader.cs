@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Data;
 using System.Data.SqlTypes;
+using System.Globalization;
 using System.Xml;
 using System.Xml.Linq;
 using Converter.Common.Definitions;
@@ -240,10 +241,9 @@ namespace Converter.Common
                         {
                             case "Число": 
                                 decimal decRetVal;
-                                // Dots become commas and the text is parsed with the current
-                                // culture. With a comma decimal separator, "12.50" becomes
-                                // "12,50", which is 12.5.
-                                if (decimal.TryParse(row[columnName].Value.Replace('.', ',').Trim(), out decRetVal))
+                                // Commas become dots and the text is parsed with the invariant
+                                // culture, so "12.50" and "12,50" are both 12.5 in any culture.
+                                if (decimal.TryParse(row[columnName].Value.Replace(',', '.').Trim(), NumberStyles.Number, CultureInfo.InvariantCulture, out decRetVal))
                                     retval = decRetVal;
                                 else
                                     retval = null;

@@ -19,7 +19,7 @@ namespace Converter.Common
         private readonly Dictionary<string, DataType> dataTypes = new Dictionary<string, DataType>();
         private readonly string xmlFileName;
         /// <summary>
-        /// Single pass. After the first TablesInXml read it sits at EOF, and later reads return the
+        /// Single pass. After the first TablesInXml read it is closed, and later reads return the
         /// already filled map.
         /// </summary>
         private readonly XmlTextReader xmlReader;
@@ -189,7 +189,7 @@ namespace Converter.Common
 
         private void GetXmlSchema()
         {
-            while (!xmlReader.EOF)
+            while (xmlReader.ReadState != ReadState.Closed && !xmlReader.EOF)
             {
                 // Elements at depth 2 (root, container, row) are rows. XNode.ReadFrom already
                 // moves past the element, so Read must not run in that branch.
@@ -199,6 +199,8 @@ namespace Converter.Common
                 }
                 else xmlReader.Read();
             }
+            // The file is read once; closing the reader releases it.
+            xmlReader.Close();
             // Runs after all rows so every record-set table gets these columns even when no record
             // carried them.
             AddSubcontoFields();

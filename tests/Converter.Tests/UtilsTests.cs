@@ -13,12 +13,13 @@ namespace Converter.Tests
         public void SeparateScriptToBlocksSplitsOnGoLinesInAnyCase()
         {
             var path = TestData.TempFile(".sql");
-            File.WriteAllText(path, "SELECT 1\r\nGO\r\nSELECT 2\r\ngo\r\nSELECT 3\r\nGO");
+            File.WriteAllText(path, "SELECT 1\r\nGO\r\nUPDATE cargo\r\nSELECT 2\r\ngo\r\nSELECT 3\r\nGO");
 
             var blocks = Utils.SeparateScriptToBlocks(path);
             File.Delete(path);
 
-            Assert.Equal(new[] { "SELECT 1\r\n", "SELECT 2\r\n", "SELECT 3\r\nGO" }, blocks);
+            // Only a GO that starts its line ends a block.
+            Assert.Equal(new[] { "SELECT 1\r\n", "UPDATE cargo\r\nSELECT 2\r\n", "SELECT 3\r\nGO" }, blocks);
         }
 
         [Fact]

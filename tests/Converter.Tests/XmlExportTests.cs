@@ -74,6 +74,21 @@ namespace Converter.Tests
             {
                 Thread.CurrentThread.CurrentCulture = culture;
             }
+
+            // A culture with a dot decimal separator reads the same number.
+            Thread.CurrentThread.CurrentCulture = new CultureInfo("en-US");
+            try
+            {
+                using (var reader = new XmlDataReader(new XmlTextReader(TestData.Path("export1s.xml")), columns.Count, Catalog, columns))
+                {
+                    Assert.True(reader.Read());
+                    Assert.Equal(12.5m, reader.GetValue(2));
+                }
+            }
+            finally
+            {
+                Thread.CurrentThread.CurrentCulture = culture;
+            }
         }
 
         [Fact]

@@ -67,7 +67,7 @@ namespace Converter.Common.Definitions
             set
             {
                 this.actions = value;
-                this.NotifyPropertyChanged("Actions");
+                this.NotifyPropertyChanged("ActionItems");
             }
         }
 
