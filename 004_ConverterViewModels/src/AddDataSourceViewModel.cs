@@ -17,8 +17,16 @@ namespace Converter.ViewModels {
     /// <summary>
     /// One row in the table-choice list; IsSelected decides whether Next adds it as an import step.
     /// </summary>
-    public class TableName {
-        public bool IsSelected { get; set; }
+    public class TableName : ObservableObject {
+        private bool isSelected;
+
+        public bool IsSelected {
+            get { return isSelected; }
+            set {
+                isSelected = value;
+                RaisePropertyChanged("IsSelected");
+            }
+        }
         public string Name { get; set; }
 
         public TableName() { }
@@ -209,8 +217,8 @@ namespace Converter.ViewModels {
         }
 
         /// <summary>
-        /// Copies the header checkbox state to every row; TableName raises no change notification,
-        /// so rows already on screen may not refresh.
+        /// Copies the header checkbox state to every row; each TableName raises its change, so rows
+        /// already on screen refresh.
         /// </summary>
         private void AllCheckedClick() {
             foreach (TableName item in TableNames) {
@@ -277,9 +285,8 @@ namespace Converter.ViewModels {
             try {
                 switch (Step) {
                     case 1:
-                        // This check also applies to SQL Server, so a path must be set even though
-                        // that case uses server and database instead.
-                        if (string.IsNullOrEmpty(SelectedPath)) {
+                        // SQL Server uses server and database instead of a path.
+                        if (SelectedSourceKey != DataSources.SqlServer && string.IsNullOrEmpty(SelectedPath)) {
                             ErrorHandler.Handle("Не выбран путь к файлу или директории");
                             break;
                         }
@@ -362,9 +369,8 @@ namespace Converter.ViewModels {
             switch (SelectedSourceKey) {
                 case DataSources.Excel:
                     oleConnectionStringBuilder.DataSource = SelectedPath;
-                    // The extension comparison is case-sensitive, so "BOOK.XLS" goes down the
-                    // ACE/Excel 12.0 path.
-                    if (SelectedPath.Substring(SelectedPath.LastIndexOf('.') + 1) == "xls") {
+                    // The extension comparison ignores case, so "BOOK.XLS" is an Excel 8.0 file too.
+                    if (SelectedPath.Substring(SelectedPath.LastIndexOf('.') + 1).Equals("xls", StringComparison.OrdinalIgnoreCase)) {
                         oleConnectionStringBuilder.Add("Extended Properties", "Excel 8.0");
                     }
                     else {
@@ -424,15 +430,17 @@ namespace Converter.ViewModels {
             switch (SelectedSourceKey) {
                 case DataSources.Xml:
                     xmlData = new DataSet();
-                    // Of the two streams opened here, only the second is read, and neither is
-                    // disposed.
-                    FileStream fileStreamXml =
-                        new FileStream(SelectedPath, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
-                    FileStream fileStream = File.OpenRead(SelectedPath);
-                    BufferedStream bufferedStream = new BufferedStream(fileStream);
-                    // XmlResolver is null so external resources are not resolved while the XML is
-                    // read; each element set becomes a DataTable.
-                    xmlData.ReadXml(new XmlTextReader(bufferedStream) { XmlResolver = null });
+                    // Of the two streams opened here, only the second is read; both are disposed
+                    // once the XML is read.
+                    using (FileStream fileStreamXml =
+                        new FileStream(SelectedPath, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
+                    using (FileStream fileStream = File.OpenRead(SelectedPath))
+                    using (BufferedStream bufferedStream = new BufferedStream(fileStream))
+                    {
+                        // XmlResolver is null so external resources are not resolved while the XML
+                        // is read; each element set becomes a DataTable.
+                        xmlData.ReadXml(new XmlTextReader(bufferedStream) { XmlResolver = null });
+                    }
                     foreach (DataTable item in xmlData.Tables) {
                         TableNames.Add(new TableName {
                             IsSelected = true,

@@ -82,11 +82,11 @@ namespace Converter.ViewModels {
         }
 
         /// <summary>
-        /// Rows with an empty TableName have no per-table data and open nothing; with no row
-        /// selected, SelectedJournalRow is null and the check throws.
+        /// Rows with an empty TableName have no per-table data and open nothing, and neither does
+        /// the command with no row selected.
         /// </summary>
         private void OpenSubJournal() {
-            if (SelectedJournalRow.TableName != string.Empty) {
+            if (SelectedJournalRow != null && SelectedJournalRow.TableName != string.Empty) {
                 SubJournalViewModel subJournal = new SubJournalViewModel(SelectedJournalRow.TableName);
                 // The view model is built and filled before it is sent, so the receiver of
                 // "ShowSubJournalView" gets data that is already loaded.

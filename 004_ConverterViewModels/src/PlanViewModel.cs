@@ -348,6 +348,7 @@ namespace Converter.ViewModels
 
         private void ShowErrorMessage()
         {
+            if (SelectedActionItem == null) return;
             // Error text is shown only when not executing, so a running plan is not interrupted.
             if (!string.IsNullOrEmpty(SelectedActionItem.ErrorText) && !IsExecuting)
             {
@@ -661,6 +662,8 @@ namespace Converter.ViewModels
             if (SelectedPlanItem == null) return;
 
             ActionItems = SelectedPlanItem.ActionItems;
+            // Removed first so that selecting the same item again does not subscribe twice.
+            ActionItems.CollectionChanged -= ActionItemsCollectionChanged;
             ActionItems.CollectionChanged += ActionItemsCollectionChanged;
             // Called with null arguments only to refresh the action button states for the new
             // list.
@@ -688,6 +691,7 @@ namespace Converter.ViewModels
         private void RunWorkerCompleted(object sender, RunWorkerCompletedEventArgs e)
         {
             IsExecuting = false;
+            if (e.Error != null) ErrorHandler.Handle(e.Error.Message);
         }
 
         /// <summary>
@@ -866,8 +870,7 @@ namespace Converter.ViewModels
                 queryBlocks = currentAction.QueryBlocks;
 
                 #endregion
-                var command = new SqlCommand();
-
+                using (var command = new SqlCommand())
                 using (var tempDbConnection = new SqlConnection(config.TempDbConnectionStringBuilder.ConnectionString))
                 {
                     Action function = null;
@@ -897,10 +900,10 @@ namespace Converter.ViewModels
                             }
 
                             // The trailing separator is stripped only when the block ends in
-                            // uppercase "GO" exactly, compared ordinally. The last two characters
-                            // are dropped, so "SELECT 1\r\nGO" becomes "SELECT 1\r\n". A lowercase
-                            // "go" or trailing whitespace after GO is left in the text.
-                            if (rawStatement.EndsWith("GO", StringComparison.Ordinal))
+                            // uppercase "GO" on a line of its own, compared ordinally. The last two
+                            // characters are dropped, so "SELECT 1\r\nGO" becomes "SELECT 1\r\n". A
+                            // lowercase "go" or trailing whitespace after GO is left in the text.
+                            if (rawStatement.EndsWith("\nGO", StringComparison.Ordinal))
                             {
                                 statement = rawStatement.Remove(rawStatement.Length - 2);
                             }

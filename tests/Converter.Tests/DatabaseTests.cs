@@ -160,6 +160,20 @@ namespace Converter.Tests
         }
 
         [Fact]
+        public void JournalViewModelListsTheJournalAndOpensNothingWithoutASelectedRow()
+        {
+            Utils.CreateJournalTable(this.server.TempDb);
+            this.Execute("INSERT INTO dbo.[__Journal] (TITLE, TEXT, TABLE_NAME, ROWS_NOT_COPIED) VALUES ('Импорт', 'ошибки', 'Item', 2)");
+
+            var journal = new JournalViewModel();
+            journal.OpenSubJournalCommand.Execute(null);
+
+            var row = Assert.Single(journal.Journal);
+            Assert.Equal("Item", row.TableName);
+            Assert.Equal("2", row.RowsNotCopied);
+        }
+
+        [Fact]
         public void DropTableIfExistDropsOnlyAnExistingTable()
         {
             this.Execute("CREATE TABLE dbo.[Old|Table] (N int NULL)");

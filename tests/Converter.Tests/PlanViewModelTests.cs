@@ -1,3 +1,4 @@
+using System.Collections.ObjectModel;
 using System.Data;
 using System.Data.SqlClient;
 using System.Linq;
@@ -116,6 +117,26 @@ namespace Converter.Tests
 
             viewModel.MoveUpPlanItemCommand.Execute(null);
             Assert.Equal(new[] { "Пункт 2", "Пункт 1", "Пункт 3" }, viewModel.PlanItems.Select(p => p.Name).ToArray());
+
+            // With no action selected there is no error text to show.
+            viewModel.ShowErrorMessageCommand.Execute(null);
+            var planItem = viewModel.PlanItems[0];
+            Assert.PropertyChanged(planItem, "ActionItems", () => planItem.ActionItems = new ObservableCollection<ActionItem>());
+        }
+    }
+
+    public class AddDataSourceViewModelTests
+    {
+        [Fact]
+        public void AllCheckedClickSetsEveryRowAndTellsTheView()
+        {
+            var wizard = new AddDataSourceViewModel();
+            var table = new TableName { IsSelected = true, Name = "Item" };
+            wizard.TableNames.Add(table);
+            wizard.AreAllSelected = false;
+
+            Assert.PropertyChanged(table, "IsSelected", () => wizard.AllCheckedClickCommand.Execute(null));
+            Assert.False(table.IsSelected);
         }
     }
 }
