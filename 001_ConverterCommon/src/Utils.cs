@@ -16,8 +16,8 @@ namespace Converter.Common
     {
         /// <summary>
         /// Reads the script in the system ANSI code page and splits it on every case-insensitive
-        /// "GO" that starts a line and is followed by CRLF. A final GO with no line break stays inside
-        /// the last block, and a file ending in "GO\r\n" yields an empty last element.
+        /// "GO" that starts a line and is followed by CRLF. A final GO with no line break stays
+        /// inside the last block, and a file ending in "GO\r\n" yields an empty last element.
         /// </summary>
         public static List<string> SeparateScriptToBlocks(string queryPath)
         {
