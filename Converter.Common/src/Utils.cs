@@ -105,7 +105,7 @@ namespace Converter.Common
             }
             // Besides word characters (letters of any script, digits, underscore), this class also
             // admits dot (1C names such as CatalogObject.Номенклатура), '#' and '$'.
-            re = new Regex(@"^[\w_.#$$]*$"); //Только буквы, цифры, '_', '#', '$'
+            re = new Regex(@"^[\w_.#$]*$"); //Только буквы, цифры, '_', '#', '$'
             if (!re.IsMatch(name))
             {
                 ErrorHandler.Handle("Имя таблицы содержит недопустимые символы (разрешены только буквы, цифры, символы '_', '#' и '$' )"
@@ -173,9 +173,9 @@ namespace Converter.Common
                     // "[a]]b]".
                     string quotedDbName = "[" + pureDbName.Replace("]", "]]") + "]";
                     // BULK_LOGGED recovery lets the later SqlBulkCopy loads be minimally logged.
-                    string s = "CREATE DATABASE " + quotedDbName + " " +
+                    string sqlQuery = "CREATE DATABASE " + quotedDbName + " " +
                                "\r\n ALTER DATABASE " + quotedDbName + " SET RECOVERY BULK_LOGGED ";
-                    var sqlCommand = new SqlCommand(s, sqlConnection);
+                    var sqlCommand = new SqlCommand(sqlQuery, sqlConnection);
                     sqlCommand.ExecuteNonQuery();
                     LogWriter.AddRecordToLog(pureDbName + " успешно создана");
                 }

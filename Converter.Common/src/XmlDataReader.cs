@@ -274,11 +274,11 @@ namespace Converter.Common
                             case "GUID":
                                 try
                                 {
-                                    string  tmpStrRetVal = row[columnName].Value.Trim();
+                                    string guidText = row[columnName].Value.Trim();
                                     // Blank text gives null, and malformed text is caught below.
                                     // The SqlGuid is unwrapped to a System.Guid.
-                                    if (!string.IsNullOrEmpty(tmpStrRetVal))
-                                        retval = SqlGuid.Parse(row[columnName].Value.Trim()).Value;
+                                    if (!string.IsNullOrEmpty(guidText))
+                                        retval = SqlGuid.Parse(guidText).Value;
                                     else
                                         retval = null;
                                 }
@@ -389,34 +389,34 @@ namespace Converter.Common
                         // Known КВД values become codes "1" to "7"; anything else becomes "0".
                         if (childName.Equals("КВД", StringComparison.OrdinalIgnoreCase))
                         {
-                            var temp = "0";
+                            var code = "0";
                             switch (recordChildElement.Value)
                             {
                                 case "Бюджет":
-                                    temp = "1";
+                                    code = "1";
                                     break;
                                 case "Внебюджет":
-                                    temp = "2";
+                                    code = "2";
                                     break;
                                 case "ВременноеРаспоряжение":
-                                    temp = "3";
+                                    code = "3";
                                     break;
                                 case "СубсидииНаГосзадание":
-                                    temp = "4";
+                                    code = "4";
                                     break;
                                 case "СубсидииНаИныеЦели":
-                                    temp = "5";
+                                    code = "5";
                                     break;
                                 case "БюджетныеИнвестиции":
-                                    temp = "6";
+                                    code = "6";
                                     break;
                                 case "СредстваОМС":
-                                    temp = "7";
+                                    code = "7";
                                     break;
                             }
                             // Add throws on a duplicate name. The exception comes out of Read, not
                             // GetValue.
-                            row.Add(childName, new XElement(childName, temp));
+                            row.Add(childName, new XElement(childName, code));
                         }
                         else if (childName.Equals(Constants.ХарактеристикаДвиженияДт, StringComparison.OrdinalIgnoreCase) ||
                             childName.Equals(Constants.ХарактеристикаДвиженияКт, StringComparison.OrdinalIgnoreCase))
@@ -447,8 +447,7 @@ namespace Converter.Common
                             }
                             // The source element's own column is kept in the row but left empty;
                             // its reference is stored under the mapped column.
-                            var val = string.Empty;
-                            row.Add(childName, new XElement(childName, val));
+                            row.Add(childName, new XElement(childName, string.Empty));
                         }
                         else
                             row.Add(TrimmedColumnName(childName), recordChildElement);

@@ -90,20 +90,20 @@ namespace Converter.Common
         {
             // SQL table names use "|" where the XML element names have ".". LoadTable and
             // CreatePrimaryKeys follow the same rule.
-            var table1 = sqlDatabase.Tables[sourceTableName.Replace(".", "|")];
-            var table2 = sqlDatabase.Tables[destinationTableName.Replace(".", "|")];
+            var sourceTable = sqlDatabase.Tables[sourceTableName.Replace(".", "|")];
+            var destinationTable = sqlDatabase.Tables[destinationTableName.Replace(".", "|")];
 
             // SQL Server requires a foreign key column to have the referenced column's type, so
             // the source column is altered to match.
-            if (table1.Columns[sourceColumnName].DataType != table2.Columns[destinationColumnName].DataType)
+            if (sourceTable.Columns[sourceColumnName].DataType != destinationTable.Columns[destinationColumnName].DataType)
             {
-                table1.Columns[sourceColumnName].DataType = table2.Columns[destinationColumnName].DataType;
-                table1.Columns[sourceColumnName].Alter();
+                sourceTable.Columns[sourceColumnName].DataType = destinationTable.Columns[destinationColumnName].DataType;
+                sourceTable.Columns[sourceColumnName].Alter();
             }
 
             // Example: column "Owner" referencing "Ref" with the counter at 3 is named
             // "Owner_Ref_3".
-            ForeignKey fk = new ForeignKey(table1, sourceColumnName + "_" + destinationColumnName + "_" + foreignKeysCount);
+            ForeignKey fk = new ForeignKey(sourceTable, sourceColumnName + "_" + destinationColumnName + "_" + foreignKeysCount);
             ++foreignKeysCount;
             ForeignKeyColumn fkc = new ForeignKeyColumn(fk, sourceColumnName, destinationColumnName);
             fk.Columns.Add(fkc);
@@ -118,12 +118,12 @@ namespace Converter.Common
         {
             foreach (var table in tables)
             {
-                foreach (var colomns in table.Value)
+                foreach (var column in table.Value)
                 {
                     // A type containing "." that names a known table with a Ref column is treated
                     // as a reference to that table.
-                    if (colomns.Value.Contains('.') && CheckIfExistRefTable(colomns.Value))
-                        CreateForeignKey(table.Key, (colomns.Key), colomns.Value, "Ref");
+                    if (column.Value.Contains('.') && CheckIfExistRefTable(column.Value))
+                        CreateForeignKey(table.Key, column.Key, column.Value, "Ref");
                 }
             }
         }
@@ -287,7 +287,7 @@ namespace Converter.Common
             // field name. Unknown names default to Строка.
             if (tableName.Contains("RegisterRecordSet"))
             {
-                if (!tables[tableName].ContainsKey("RecordRef") && !string.IsNullOrEmpty("RecordRef"))
+                if (!tables[tableName].ContainsKey("RecordRef"))
                     tables[tableName].Add("RecordRef", "Строка");
                 var recordsNode = row.Elements("Records");
                 foreach (var records in recordsNode)
@@ -386,19 +386,19 @@ namespace Converter.Common
         /// </summary>
         private Dictionary<string, string> TableWithConvertedFields(Dictionary<string, string> table)
         {
-            Dictionary<string, string> table1 = new Dictionary<string, string>();
-            foreach (var row in table)
+            Dictionary<string, string> convertedTable = new Dictionary<string, string>();
+            foreach (var column in table)
             {
-                string typeS;
+                string typeName;
                 // A column typed as another table's name, or the Ref column itself, is loaded as
                 // GUID.
-                if (tables.ContainsKey(row.Value) || row.Key == "Ref")
-                    typeS = "GUID";
+                if (tables.ContainsKey(column.Value) || column.Key == "Ref")
+                    typeName = "GUID";
                 else
-                    typeS = row.Value;
-                table1.Add(row.Key, typeS);
+                    typeName = column.Value;
+                convertedTable.Add(column.Key, typeName);
             }
-            return table1;
+            return convertedTable;
         }
 
         /// <summary>

@@ -102,7 +102,7 @@ namespace Converter.Configuration
                     var serializer = new XmlSerializer(typeof (ConfigSerialization));
                     // The result is not used: ConfigSerialization's setters write straight into
                     // Config.Instance, so deserializing fills the singleton itself.
-                    var cs = (ConfigSerialization) serializer.Deserialize(reader);
+                    serializer.Deserialize(reader);
 
                     FillXmlTableColumns();
                 }
