@@ -15,7 +15,6 @@ namespace Converter.Import
     public class Import1SXml : ImportBase
     {
         public Import1SXml(ActionItem currentAction)
-            : base()
         {
             Action = currentAction;
             SqlConnectionString = Config.Instance.TempDbConnectionStringBuilder;

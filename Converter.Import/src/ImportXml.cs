@@ -3,7 +3,6 @@ using Converter.Common.Definitions.Actions;
 using Converter.Configuration;
 using Microsoft.SqlServer.Management.Common;
 using Microsoft.SqlServer.Management.Smo;
-using System;
 using System.Data;
 using System.Data.SqlClient;
 
@@ -13,7 +12,6 @@ namespace Converter.Import
     public class ImportXml : ImportBase
     {
         public ImportXml(Common.Definitions.ActionItem currentAction)
-            : base()
         {
             Action = currentAction;
             SqlConnectionString = Config.Instance.TempDbConnectionStringBuilder;
@@ -22,19 +20,16 @@ namespace Converter.Import
 
         public void Import()
         {
-            string blockName;
-            DataTable data;
             using (SqlConnection = new SqlConnection(SqlConnectionString.ConnectionString))
             {
                 SqlConnection.Open();
                 SqlServer = new Server(new ServerConnection(SqlConnection));
                 SqlDatabase = SqlServer.Databases[SqlConnectionString.InitialCatalog];
 
-                blockName = Action.TableName;
-                data = GetData();
+                var data = GetData();
                 // The table has to exist before the rows are bulk-copied into it.
-                CreateSqlTable(data, blockName);
-                BulkLoadData(SqlConnectionString, blockName, data);
+                CreateSqlTable(data, Action.TableName);
+                BulkLoadData(SqlConnectionString, Action.TableName, data);
             }
         }
 
@@ -63,31 +58,24 @@ namespace Converter.Import
 
         protected void CreateSqlTable(DataTable data, string tableName)
         {
-            try
+            Table sqlTable = new Table(SqlDatabase, tableName);
+            // The old table is dropped before the new one is created, so a rerun of the same
+            // step replaces the table instead of failing on a name clash.
+            ImportBase.DropTableIfExist(SqlConnectionString, tableName);
+            Column column;
+            foreach (DataColumn dataColumn in data.Columns)
             {
-                Table SqlTable = new Table(SqlDatabase, tableName);
-                // The old table is dropped before the new one is created, so a rerun of the same
-                // step replaces the table instead of failing on a name clash.
-                ImportBase.DropTableIfExist(SqlConnectionString, tableName);
-                Column id;
-                foreach (DataColumn dataColumn in data.Columns)
-                {
-                    id = new Column(SqlTable, dataColumn.ColumnName);
-                    id.DataType = new DataType(TypeConvertor.ToSqlDataType(dataColumn.DataType));
-                    // Every column gets precision 10 and scale 3, so a decimal source value with
-                    // more than seven integer digits or more than three decimals will not fit
-                    // unchanged.
-                    id.DataType.NumericPrecision = 10;
-                    id.DataType.NumericScale = 3;
-                    SqlTable.Columns.Add(id);
-                }
-                SqlTable.Create();
-                SqlTableColumnCount = SqlTable.Columns.Count;
+                column = new Column(sqlTable, dataColumn.ColumnName);
+                column.DataType = new DataType(TypeConvertor.ToSqlDataType(dataColumn.DataType));
+                // Every column gets precision 10 and scale 3, so a decimal source value with
+                // more than seven integer digits or more than three decimals will not fit
+                // unchanged.
+                column.DataType.NumericPrecision = 10;
+                column.DataType.NumericScale = 3;
+                sqlTable.Columns.Add(column);
             }
-            catch (Exception)
-            {
-                throw;
-            }
+            sqlTable.Create();
+            SqlTableColumnCount = sqlTable.Columns.Count;
         }
     }
 }
