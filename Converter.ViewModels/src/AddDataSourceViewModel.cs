@@ -302,7 +302,7 @@ namespace Converter.ViewModels {
                 }
             }
             catch (Exception exception) {
-                ErrorHandler.Handle((exception + "\r\n" + "Путь к файлу: " + SelectedPath) ?? "NULL");
+                ErrorHandler.Handle(exception + "\r\n" + "Путь к файлу: " + SelectedPath);
             }
         }
 
@@ -430,10 +430,7 @@ namespace Converter.ViewModels {
             switch (SelectedSourceKey) {
                 case DataSources.Xml:
                     xmlData = new DataSet();
-                    // Of the two streams opened here, only the second is read; both are disposed
-                    // once the XML is read.
-                    using (FileStream fileStreamXml =
-                        new FileStream(SelectedPath, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
+                    // Both streams are disposed once the XML is read.
                     using (FileStream fileStream = File.OpenRead(SelectedPath))
                     using (BufferedStream bufferedStream = new BufferedStream(fileStream))
                     {
@@ -449,7 +446,7 @@ namespace Converter.ViewModels {
                     }
                     break;
                 case DataSources.Xml1S:
-                    Converter.Common.XmlProceed xmlProceed = new XmlProceed(SelectedPath);
+                    XmlProceed xmlProceed = new XmlProceed(SelectedPath);
                     // Kept so step 2 can look up each chosen table's data by name; the keys are
                     // the table names.
                     this.tables = xmlProceed.TablesInXml;

@@ -54,16 +54,16 @@ namespace Converter.ViewModels {
         private void LoadJournal() {
             try {
                 using (SqlConnection connection = new SqlConnection(config.TempDbConnectionString)) {
-                    DataTable scheme = new DataTable();
+                    DataTable journalTable = new DataTable();
 
                     connection.Open();
                     var sqlQuery = "SELECT * FROM dbo.[__JOURNAL]";
                     SqlDataAdapter dataAdapter = new SqlDataAdapter(sqlQuery, connection);
-                    dataAdapter.Fill(scheme);
+                    dataAdapter.Fill(journalTable);
 
                     // Every column is turned into a string, so a DBNull value shows as an empty
                     // string rather than null.
-                    foreach (DataRow dataRow in scheme.Rows) {
+                    foreach (DataRow dataRow in journalTable.Rows) {
                         JournalRow journalRow = new JournalRow {
                             Id = dataRow["ID"].ToString(),
                             Title = dataRow["TITLE"].ToString(),

@@ -7,7 +7,6 @@ using GalaSoft.MvvmLight.Command;
 using GalaSoft.MvvmLight.Messaging;
 using Microsoft.Win32;
 using System;
-using System.Collections.Generic;
 using System.ComponentModel;
 using System.Data.SqlClient;
 using System.Windows;
@@ -682,7 +681,7 @@ namespace Converter.ViewModels
             RaisePropertyChanged("IsMoveDownActionItemEnabled");
         }
 
-        #region BackfroundWorker
+        #region BackgroundWorker
         private void ProgressChanged(object sender, ProgressChangedEventArgs e)
         {
             CurrentProgress = e.ProgressPercentage;
@@ -759,11 +758,6 @@ namespace Converter.ViewModels
                             SelectedActionItem = actionItem;
                             RaisePropertyChanged("SelectedActionItem");
                             actionItem.State = ItemStates.Working;
-                            #region Varaibles
-
-                            List<string> queryBlocks;
-
-                            #endregion
                             try
                             {
 
@@ -778,8 +772,7 @@ namespace Converter.ViewModels
                                     case ActionTypes.Query:
                                         // Script blocks are rebuilt from the file on every run and
                                         // stored on the action for ExecuteScript.
-                                        queryBlocks = Utils.SeparateScriptToBlocks(actionItem.Query);
-                                        actionItem.QueryBlocks = queryBlocks;
+                                        actionItem.QueryBlocks = Utils.SeparateScriptToBlocks(actionItem.Query);
 
                                         if (!ExecuteScript(actionItem, planItem.Name)) return;
                                         break;
@@ -862,14 +855,8 @@ namespace Converter.ViewModels
         {
             try
             {
-                #region Varaibles
-
-                List<string> queryBlocks;
                 LogWriter.AddRecordToLog(string.Format("Выполнение скрипта {0} (Действие: {1}, пункт: {2})",
                         currentAction.Query, currentAction.Name, planName));
-                queryBlocks = currentAction.QueryBlocks;
-
-                #endregion
                 using (var command = new SqlCommand())
                 using (var tempDbConnection = new SqlConnection(config.TempDbConnectionStringBuilder.ConnectionString))
                 {
@@ -878,7 +865,7 @@ namespace Converter.ViewModels
                     tempDbConnection.Open();
 
                     string statement = string.Empty;
-                    foreach (string rawStatement in queryBlocks)
+                    foreach (string rawStatement in currentAction.QueryBlocks)
                     {
                         try
                         {
