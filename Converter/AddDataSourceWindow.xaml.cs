@@ -40,9 +40,8 @@ namespace Converter
         }
 
         /// <summary>
-        /// TableName raises no change notification, so the rows are refreshed after the command.
-        /// A row left in edit mode by its checkbox is committed first: Refresh is not allowed during an edit,
-        /// and a later commit would write the old value back.
+        /// The rows are refreshed after the command. A row left in edit mode by its checkbox is committed
+        /// first: Refresh is not allowed during an edit, and a later commit would write the old value back.
         /// </summary>
         private void AllCheckedClick(object sender, RoutedEventArgs e)
         {

@@ -16,7 +16,7 @@ using Xunit;
 namespace Converter.Tests
 {
     /// <summary>
-    /// The jobs that write to the temporary database, on the SQL Server stand-in.
+    /// Work that writes to the temporary database, on the SQL Server stand-in.
     /// </summary>
     [Collection("StandIn")]
     public class DatabaseTests

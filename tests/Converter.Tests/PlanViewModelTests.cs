@@ -12,7 +12,7 @@ using Xunit;
 namespace Converter.Tests
 {
     /// <summary>
-    /// The plan window's jobs through PlanViewModel's own commands; the plan runs on the SQL Server stand-in.
+    /// The plan window's work through PlanViewModel's own commands; the plan runs on the SQL Server stand-in.
     /// </summary>
     [Collection("StandIn")]
     public class PlanViewModelTests
