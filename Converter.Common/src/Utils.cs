@@ -174,7 +174,7 @@ namespace Converter.Common
                     string quotedDbName = "[" + pureDbName.Replace("]", "]]") + "]";
                     // BULK_LOGGED recovery lets the later SqlBulkCopy loads be minimally logged.
                     string sqlQuery = "CREATE DATABASE " + quotedDbName + " " +
-                               "\r\n ALTER DATABASE " + quotedDbName + " SET RECOVERY BULK_LOGGED ";
+                                      "\r\n ALTER DATABASE " + quotedDbName + " SET RECOVERY BULK_LOGGED ";
                     var sqlCommand = new SqlCommand(sqlQuery, sqlConnection);
                     sqlCommand.ExecuteNonQuery();
                     LogWriter.AddRecordToLog(pureDbName + " успешно создана");
